@@ -104,7 +104,7 @@ public class SafetyModule : IModule
         // drive its lifecycle.
         services.AddSingletonAlias<IBravaniaRuntimeParticipant, SafetyRuntimeParticipant>();
         // Built by hand because only the first four dependencies are required; the rest use
-        // GetService and may be null, and gateHost is always passed as null.
+        // GetService and may be null.
         services.AddSingleton(_ => new MonitorRuleCfgViewModel(
             _.GetRequiredService<BRAVANIA.Machine.Configuration.IMachineDocument>(),
             _.GetRequiredService<BRAVANIA.Core.Abstractions.ILogService>(),
@@ -118,8 +118,8 @@ public class SafetyModule : IModule
             _.GetService<BRAVANIA.Equipment.Abstractions.IEndpointDirectory>(),
             _.GetService<Prism.Events.IEventAggregator>(),
             _.GetService<BRAVANIA.Variable.Abstractions.IVariableService>(),
-            gateHost: null,
-            resourceSelection: _.GetService<BRAVANIA.Core.Resources.IResourceSelectionService>(),
+            contextPanelService: _.GetService<BRAVANIA.Plugin.SDK.ResourceContext.IResourceContextPanelService>(),
+            resourceSelectionService: _.GetService<BRAVANIA.Core.Resources.IResourceSelectionService>(),
             motionRuntime: _.GetService<BRAVANIA.Motion.Abstractions.IMotionRuntimeService>()));
         // Navigation entry under the vendor workspace; its intent equals the TaskId and Order
         // places it among other tasks.

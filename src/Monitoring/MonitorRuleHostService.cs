@@ -197,7 +197,7 @@ public sealed class MonitorRuleHostService : IDisposable
     {
         var catalog = _catalog.Load() ?? new MonitorRuleCatalog();
         var loadIssues = new List<MonitorRuleValidationIssue>();
-        // When the motion runtime or the I/O directories are not ready, rules with Binary
+        // When the motion runtime or the I/O directories are not ready, rules with hardware
         // conditions are not bound at all. One hardware-runtime issue is reported instead of a
         // BindFailed per rule.
         var hardwareUnavailableReason = GetHardwareUnavailableReason(catalog);
@@ -430,7 +430,7 @@ public sealed class MonitorRuleHostService : IDisposable
     /// <summary>硬件运行边界未满足时返回原因；返回 null 表示硬件监控可尝试绑定。</summary>
     private string? GetHardwareUnavailableReason(MonitorRuleCatalog catalog)
     {
-        // Only enabled ActiveSafetyInput rules with a Binary condition require the hardware
+        // Only enabled ActiveSafetyInput rules with a hardware condition require the hardware
         // runtime. With none, no reason is returned even when motion is absent.
         var hasHardwareRule = (catalog.Rules ?? new List<MonitorRule>()).Any(rule =>
             rule != null && rule.Enabled && rule.Enforcement == MonitorEnforcement.ActiveSafetyInput && HasHardwareCondition(rule));
@@ -461,7 +461,7 @@ public sealed class MonitorRuleHostService : IDisposable
     }
 
     private static bool HasHardwareCondition(MonitorRule rule) =>
-        rule.Conditions?.Any(condition => condition != null && condition.Kind == MonitorConditionKind.Binary) == true;
+        rule.Conditions?.Any(condition => condition != null && condition.Kind == MonitorConditionKind.Hardware) == true;
 
     private MonitorRuleEvaluatorBase? BuildContinuousEvaluator(MonitorRule rule)
     {

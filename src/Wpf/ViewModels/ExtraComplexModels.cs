@@ -15,7 +15,7 @@ public sealed record MonitorTagOption(string Label, string Category, MonitorCond
     /// <summary>
     /// The placeholder None has neither key set, so it never counts as selected.
     /// </summary>
-    public bool IsSelected => Kind == MonitorConditionKind.HardwareIo ? !string.IsNullOrEmpty(Hardware) : !string.IsNullOrEmpty(VariablePath);
+    public bool IsSelected => Kind == MonitorConditionKind.Hardware ? !string.IsNullOrEmpty(Hardware) : !string.IsNullOrEmpty(VariablePath);
     public static readonly MonitorTagOption None = new("（请选择）", string.Empty, MonitorConditionKind.Variable, string.Empty, string.Empty, MonitorVarType.Bool);
 }
 

@@ -107,9 +107,9 @@ public sealed partial class MonitorRuleCfgViewModel : CfgEditorViewModelBase,
             .Select(l => l.ToString())
             .ToList();
 
-        AddRuleCommand = new RelayCommand(AddRule);
+        AddRuleCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(AddRule);
         RemoveRuleCommand = new AsyncRelayCommand<MonitorRuleRowViewModel>(RemoveRuleAsync);
-        AddConditionCommand = new RelayCommand(AddCondition);
+        AddConditionCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(AddCondition);
         RemoveConditionCommand = new RelayCommand<MonitorConditionRowViewModel>(RemoveCondition);
         BrowseImageCommand = new RelayCommand<MonitorRuleRowViewModel>(BrowseImage);
 
@@ -183,6 +183,15 @@ public sealed partial class MonitorRuleCfgViewModel : CfgEditorViewModelBase,
     }
 
     private IReadOnlyList<MonitorTagOption> GetTags() => _tags;
+
+    private AsyncPermissionCommand<object>? _reloadCommand;
+    private AsyncPermissionCommand<object>? _saveAllCommand;
+
+    public ICommand ReloadCommand =>
+        _reloadCommand ??= new AsyncPermissionCommand<object>(_securityService, "Safety.Config", (_, _) => ReloadAsync(), CanPersist);
+
+    public ICommand SaveAllCommand =>
+        _saveAllCommand ??= new AsyncPermissionCommand<object>(_securityService, "Safety.Config", (_, _) => SaveAllAsync(), CanPersist);
 
     [PermissionCommand("Safety.Config", CanExecute = nameof(CanPersist))]
     private async Task ReloadAsync()
@@ -260,7 +269,7 @@ public sealed partial class MonitorRuleCfgViewModel : CfgEditorViewModelBase,
                 tags.Add(new MonitorTagOption(
                     $"{entry.Name} [{entry.Key}]",
                 category,
-                MonitorConditionKind.EquipmentProperty,
+                MonitorConditionKind.Hardware,
                 $"{typePrefix}:{entry.Key}",
                 string.Empty,
                 varType));
@@ -312,7 +321,7 @@ public sealed partial class MonitorRuleCfgViewModel : CfgEditorViewModelBase,
             tags.Add(new MonitorTagOption(
                 option.Label,
                 category,
-                MonitorConditionKind.EquipmentProperty,
+                MonitorConditionKind.Hardware,
                 option.Value,
                 string.Empty,
                 varType)
@@ -335,7 +344,7 @@ public sealed partial class MonitorRuleCfgViewModel : CfgEditorViewModelBase,
                 return true;
             case VarType.Int:
             case VarType.Double:
-                varType = MonitorVarType.Integer;
+                varType = MonitorVarType.Int;
                 return true;
             case VarType.Enum:
                 varType = MonitorVarType.Double;
@@ -491,7 +500,7 @@ public sealed partial class MonitorRuleCfgViewModel : CfgEditorViewModelBase,
             Name = string.Empty,
             Scope = MonitorRuleScope.Custom,
             Enabled = true,
-            Enforcement = MonitorEnforcement.SafetyDecision,
+            Enforcement = MonitorEnforcement.ActiveSafetyInput,
             MatchMode = SafetyConditionMatchMode.All,
             Conditions = new List<MonitorCondition>
             {

@@ -100,7 +100,7 @@ public sealed partial class MonitorRuleRowViewModel : BRAVANIA.UI.Foundation.Mvv
         Enum.TryParse(Scope, true, out MonitorRuleScope s) ? s : MonitorRuleScope.Any;
 
     /// <summary>强制策略显示文案（右侧详情徽章）。</summary>
-    public string EnforcementBadge => ParsedEnforcement == MonitorEnforcement.CommandGate
+    public string EnforcementBadge => ParsedEnforcement == MonitorEnforcement.CommandPrecheck
         ? Loc.T("MonitorRuleConfig.EnforceCommandGate", "指令门控") : Loc.T("MonitorRuleConfig.EnforceContinuous", "持续监控");
 
     /// <summary>启用安全联锁但未配置报警 ⇒ 提示将按默认报警等级处理。</summary>
