@@ -1,23 +1,15 @@
 // The example host: a stand-in for the platform's host program (runs on Windows only). It does the
 // host's part and no more: builds the container with the stand-in services and a simulated
 // machine, loads SafetyModule, drives the runtime participants, and shows the settings views.
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using BRAVANIA.Core.Abstractions;
 using BRAVANIA.Equipment.Abstractions;
-using BRAVANIA.Equipment.Parts;
-using BRAVANIA.Machine.Configuration;
-using BRAVANIA.Motion.Abstractions;
 using BRAVANIA.Plugin.SDK;
 using BRAVANIA.Plugin.SDK.Navigation;
 using BRAVANIA.StandIn;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.Variable.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.Platform.Safety;
 using Prism.Dialogs;
-using Prism.Events;
 using Prism.Ioc;
 
 namespace Host;
@@ -27,37 +19,12 @@ public static class Program
     [STAThread]
     public static void Main()
     {
-        var folder = AppContext.BaseDirectory;
-        var machine = new SimulatedMachine();
-        machine.AddAxis("X", "X 轴", 12.5);
-        machine.AddEndpoint(EndpointKind.DigitalInput, "DoorClosed", "安全门关闭", true);
-        machine.AddEndpoint(EndpointKind.DigitalOutput, "Lamp", "报警灯", false);
-        machine.AddEndpoint(EndpointKind.AnalogInput, "AirPressure", "气压 (MPa)", 0.6);
-        var variables = new VariableTable();
-        var machineFile = new MachineDefinitionFile(Path.Combine(folder, "machine.json"));
-        var security = new SecurityService { CurrentUser = new("engineer") };
-        security.Permissions.UnionWith(["Safety.View", "Safety.Config"]);
-
-        var services = new ServiceCollection()
-            .AddSingleton<ILogService, ConsoleLogService>()
-            .AddSingleton<IAlarmSystem, AlarmSystem>()
-            .AddSingleton<IEventAggregator, EventAggregator>()
-            .AddSingleton<IVariableService>(variables)
-            .AddSingleton<IVariableEditor>(variables)
-            .AddSingleton<IJsonStore, JsonFileStore>()
-            .AddSingleton<IStoragePathService>(new StoragePathService(folder))
-            .AddSingleton<IActiveMachineDefinition>(machineFile)
-            .AddSingleton<IMachineDocument>(machineFile)
-            .AddSingleton<ISecurityService>(security)
-            .AddSingleton<ISecurityAuditService, SecurityAuditLog>()
-            .AddSingleton<IDialogService, MessageBoxDialogService>()
-            .AddSingleton<ILocalizationService, LocalizationService>()
-            .AddSingleton<IHardwareHandleTable>(machine)
-            .AddSingleton<IEndpointDirectory>(machine)
-            .AddSingleton<IMotionRuntimeService>(machine)
-            .AddSingleton<IMotionAxisCoordinator>(machine)
-            .AddSingleton<IEquipmentSystem>(machine)
-            .AddSingleton<IDevicePartTree>(machine);
+        var host = new StandInHost(AppContext.BaseDirectory);
+        host.Machine.AddAxis("X", "X 轴", 12.5);
+        host.Machine.AddEndpoint(EndpointKind.DigitalInput, "DoorClosed", "安全门关闭", true);
+        host.Machine.AddEndpoint(EndpointKind.DigitalOutput, "Lamp", "报警灯", false);
+        host.Machine.AddEndpoint(EndpointKind.AnalogInput, "AirPressure", "气压 (MPa)", 0.6);
+        var services = host.HostServices().AddSingleton<IDialogService, MessageBoxDialogService>();
         var container = new ServiceCollectionContainer();
         container.Populate(services);
 

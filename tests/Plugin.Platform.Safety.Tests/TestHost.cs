@@ -1,16 +1,7 @@
-using BRAVANIA.Core.Abstractions;
 using BRAVANIA.Core.Models;
-using BRAVANIA.Equipment.Abstractions;
-using BRAVANIA.Equipment.Parts;
-using BRAVANIA.Machine.Configuration;
-using BRAVANIA.Motion.Abstractions;
 using BRAVANIA.StandIn;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.Variable.Abstractions;
 using BRAVANIA.Variable.Models;
 using Microsoft.Extensions.DependencyInjection;
-using Prism.Dialogs;
-using Prism.Events;
 using Prism.Ioc;
 using Xunit;
 
@@ -20,31 +11,8 @@ namespace Plugin.Platform.Safety.Tests;
 /// The host's part for the tests: the stand-in services and simulated machine in a temporary
 /// folder, and SafetyModule loaded into a container as the host loads it.
 /// </summary>
-internal sealed class TestHost : IDisposable
+internal sealed class TestHost() : StandInHost(Directory.CreateTempSubdirectory("safety-tests-").FullName), IDisposable
 {
-    public TestHost()
-    {
-        Folder = Directory.CreateTempSubdirectory("safety-tests-").FullName;
-        MachineFile = new MachineDefinitionFile(Path.Combine(Folder, "machine.json"));
-        Paths = new StoragePathService(Folder);
-        Security.CurrentUser = new("engineer");
-        Security.Permissions.UnionWith(["Safety.View", "Safety.Config"]);
-    }
-
-    public string Folder { get; }
-    public ConsoleLogService Log { get; } = new();
-    public AlarmSystem Alarms { get; } = new();
-    public EventAggregator Events { get; } = new();
-    public VariableTable Variables { get; } = new();
-    public SimulatedMachine Machine { get; } = new();
-    public MachineDefinitionFile MachineFile { get; }
-    public JsonFileStore Json { get; } = new();
-    public StoragePathService Paths { get; }
-    public SecurityService Security { get; } = new();
-    public SecurityAuditLog Audit { get; } = new();
-    public ScriptedDialogService Dialogs { get; } = new();
-    public LocalizationService Localization { get; } = new();
-
     /// <summary>Writes the rules as the machine's MonitorRules section (schema 2).</summary>
     public void WriteRules(params MonitorRule[] rules)
         => WriteSection("MonitorRules", new MonitorRuleCatalog { Rules = rules.ToList() });
@@ -58,27 +26,6 @@ internal sealed class TestHost : IDisposable
 
     public void SetVariable(string path, object? value)
         => Variables.SetRaw(path, value, VarQuality.Good, new WriteOrigin("test"));
-
-    public IServiceCollection HostServices() => new ServiceCollection()
-        .AddSingleton<ILogService>(Log)
-        .AddSingleton<IAlarmSystem>(Alarms)
-        .AddSingleton<IEventAggregator>(Events)
-        .AddSingleton<IVariableService>(Variables)
-        .AddSingleton<IVariableEditor>(Variables)
-        .AddSingleton<IJsonStore>(Json)
-        .AddSingleton<IStoragePathService>(Paths)
-        .AddSingleton<IActiveMachineDefinition>(MachineFile)
-        .AddSingleton<IMachineDocument>(MachineFile)
-        .AddSingleton<ISecurityService>(Security)
-        .AddSingleton<ISecurityAuditService>(Audit)
-        .AddSingleton<IDialogService>(Dialogs)
-        .AddSingleton<ILocalizationService>(Localization)
-        .AddSingleton<IHardwareHandleTable>(Machine)
-        .AddSingleton<IEndpointDirectory>(Machine)
-        .AddSingleton<IMotionRuntimeService>(Machine)
-        .AddSingleton<IMotionAxisCoordinator>(Machine)
-        .AddSingleton<IEquipmentSystem>(Machine)
-        .AddSingleton<IDevicePartTree>(Machine);
 
     /// <summary>
     /// Loads SafetyModule as the host does. Its last step registers navigation for the WPF views,
@@ -95,6 +42,10 @@ internal sealed class TestHost : IDisposable
         module.OnInitialized(container);
         return container;
     }
+
+    /// <summary>Waits for work that the code runs on its own threads.</summary>
+    public static void WaitUntil(Func<bool> condition, int timeoutMs = 10_000)
+        => Assert.True(SpinWait.SpinUntil(condition, timeoutMs), "timed out waiting for a background task");
 
     public void Dispose()
     {
