@@ -6,6 +6,7 @@ using BRAVANIA.Equipment.Abstractions;
 using BRAVANIA.Equipment.Maintenance;
 using BRAVANIA.UI.Foundation.Dialogs;
 using BRAVANIA.UI.Foundation.Mvvm;
+using BRAVANIA.Variable.Models;
 using CommunityToolkit.Mvvm.Input;
 using Plugin.Platform.Safety.Monitoring;
 using Plugin.Platform.Safety.Wpf.ViewModels;
@@ -118,6 +119,35 @@ public class ViewModelTests
         Assert.Equal("校验未通过：规则 r1 — " + message, screen.StatusText);
         Assert.Equal("r1", Assert.Single(Stored(host)).Name);
         Assert.True(screen.IsDirty);
+    }
+
+    [Fact]
+    public async Task Refused_save_keeps_the_rows_catalog_message_and_the_page_clean()
+    {
+        using var host = new TestHost();
+        var screen = RuleScreen(host, Rule("r1", hardware: "DI:Ghost"));
+        var message = screen.Rules[0].ValidationMessage;
+        Assert.Contains("硬件资源不存在: DI:Ghost", message);
+
+        await Save(screen);
+
+        Assert.StartsWith("校验未通过", screen.StatusText);
+        Assert.Equal(message, screen.Rules[0].ValidationMessage);
+        Assert.False(screen.IsDirty);
+    }
+
+    [Fact]
+    public void Float_double_and_enum_variables_are_offered_with_their_monitor_types()
+    {
+        using var host = new TestHost();
+        foreach (var (path, type) in new[] { ("T/F", VarType.Float), ("T/D", VarType.Double), ("T/E", VarType.Enum) })
+            host.Variables.Register(new VariableDef { Path = path, Type = type });
+        var screen = RuleScreen(host, Rule("r1"));
+
+        var offered = screen.Rules[0].Conditions[0].Tags.Where(t => t.VariablePath.StartsWith("T/"));
+
+        Assert.Equal([("T/D", MonitorVarType.Double), ("T/E", MonitorVarType.Enum), ("T/F", MonitorVarType.Double)],
+            offered.Select(t => (t.VariablePath, t.VarType)));
     }
 
     [Fact]

@@ -343,11 +343,14 @@ public sealed partial class MonitorRuleCfgViewModel : CfgEditorViewModelBase,
                 varType = MonitorVarType.Bool;
                 return true;
             case VarType.Int:
-            case VarType.Double:
                 varType = MonitorVarType.Int;
                 return true;
-            case VarType.Enum:
+            case VarType.Float:
+            case VarType.Double:
                 varType = MonitorVarType.Double;
+                return true;
+            case VarType.Enum:
+                varType = MonitorVarType.Enum;
                 return true;
             case VarType.String:
                 varType = MonitorVarType.String;
@@ -718,6 +721,7 @@ public sealed partial class MonitorRuleCfgViewModel : CfgEditorViewModelBase,
         // click.
         if (_isLoading
             || e.PropertyName is nameof(MonitorRuleRowViewModel.ExternalIssueMessage)
+                or nameof(MonitorRuleRowViewModel.ValidationMessage)
                 or nameof(MonitorRuleRowViewModel.IsSelected))
         {
             return;
