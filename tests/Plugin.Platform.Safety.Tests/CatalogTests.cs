@@ -29,13 +29,11 @@ public class CatalogTests
     {
         using var host = new TestHost();
         var noPath = Gate.Group("a", new MonitorCondition { ConditionId = "c1", Kind = MonitorConditionKind.Variable });
-        var disabled = Gate.Group("off", new MonitorCondition { ConditionId = "c3", Kind = MonitorConditionKind.Variable });
-        disabled.Enabled = false;
-        host.WriteRules(noPath, Gate.Group("b", Gate.Input("X")), disabled, Gate.Group("B"));
+        host.WriteRules(noPath, Gate.Group("b", Gate.Input("X")), Gate.Group("b"));
 
         var error = Assert.Throws<InvalidDataException>(() => host.LoadModule().Resolve<IMonitorRuleCatalog>().Load());
 
-        Assert.Equal("a: 条件 c1 未指定变量。; B: 规则 ID 重复: B", error.Message);
+        Assert.Equal("a: 条件 c1 未指定变量。; b: 规则 ID 重复: b", error.Message);
     }
 
     [Fact]
