@@ -68,8 +68,11 @@ public sealed class HardwareUsageCounterService : IHardwareUsageRecorder
 				// raises no catalog event.
 				changed = !_definitions.TryGetValue(normalized.Id, out var old) || old != normalized;
 				_definitions[normalized.Id] = normalized;
-				// A definition whose coordinate changes keeps its old coordinate entry pointing to
-				// the same id, so both coordinates still count it.
+				// A definition whose coordinate changes drops its old coordinate entry, so the former
+				// resource no longer counts it.
+				if (old is not null && _idsByCoordinate.TryGetValue(Coordinate(old.ResourcePath, old.MetricKey), out var oldId)
+						&& string.Equals(oldId, old.Id, StringComparison.OrdinalIgnoreCase))
+					_idsByCoordinate.Remove(Coordinate(old.ResourcePath, old.MetricKey));
 				_idsByCoordinate[Coordinate(normalized.ResourcePath, normalized.MetricKey)] = normalized.Id;
 				// The stored count survives re-registration; registering republishes the current
 				// value rather than zero.

@@ -75,6 +75,7 @@ internal sealed class BinaryRuleEvaluator : MonitorRuleEvaluatorBase
     // 状态
     private DateTime? _pendingSince;
     private bool _active;
+    private bool _alarmRaised;
     private bool _ioFaultRaised;
 
     public BinaryRuleEvaluator(MonitorRule rule, MonitorHostContext ctx,
@@ -166,7 +167,9 @@ internal sealed class BinaryRuleEvaluator : MonitorRuleEvaluatorBase
         }
 
         _pendingSince = null;
-        if (!_active)
+        // An activation that failed after raising the alarm leaves the rule inactive; its alarm is
+        // still cleared below once the condition is gone.
+        if (!_active && !_alarmRaised)
         {
             return;
         }
@@ -185,6 +188,7 @@ internal sealed class BinaryRuleEvaluator : MonitorRuleEvaluatorBase
             // The rule stays active if the clear fails, so the clear is retried while the
             // condition stays false.
             _active = false;
+            _alarmRaised = false;
         }
     }
 
@@ -276,6 +280,7 @@ internal sealed class BinaryRuleEvaluator : MonitorRuleEvaluatorBase
     {
         var message = ResolveMessage(reading.Failure, _defaultMessage);
 
+        _alarmRaised = true;
         RaiseMonitorAlarm(ResolveLevel(), Rule.Safety is not null ? "SAFETY_VIOLATION" : "MONITOR_TRIGGERED",
             message, now, new Dictionary<string, object>
             {

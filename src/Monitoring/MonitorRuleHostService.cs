@@ -108,7 +108,13 @@ public sealed class MonitorRuleHostService : IDisposable
             _started = true;
         }
         _context = new MonitorHostContext { Logger = _logger, Alarms = _alarmService, Equipment = _equipmentService, DeviceTree = _deviceTree, Latch = _emergencyStopLatch, EventBus = _eventBus };
-        BuildAndStartLoops(ct);
+        try { BuildAndStartLoops(ct); }
+        catch
+        {
+            // A failed load or build leaves the host stopped, so a later StartAsync tries again.
+            lock (_lifecycleGate) _started = false;
+            throw;
+        }
         _catalogSubscription = _eventBus?.GetEvent<PubSubEvent<MonitorRuleCatalogChangedEvent>>()
             .Subscribe(_ => RequestReload());
         _offlineImportSubscription = _eventBus?.GetEvent<PubSubEvent<OfflineMonitorRuleCatalogChangedEvent>>()
@@ -123,7 +129,9 @@ public sealed class MonitorRuleHostService : IDisposable
         lock (_lifecycleGate)
         {
             if (!_started) return;
-            _started = false;
+            // Cleared under the reload gate too, so a RequestReload that saw the host started has
+            // already set the worker that is awaited below.
+            lock (_reloadGate) _started = false;
         }
         _catalogSubscription?.Dispose();
         _catalogSubscription = null;

@@ -7,6 +7,7 @@ using BRAVANIA.Motion.Abstractions;
 using BRAVANIA.Safety.Abstractions;
 using BRAVANIA.Safety.Events;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Plugin.Platform.Safety.Monitoring;
 using Prism.Events;
 using Prism.Ioc;
@@ -32,10 +33,10 @@ public class MonitorHostTests
     };
 
     private static async Task<(ServiceCollectionContainer Container, MonitorRuleHostService Monitor)> StartAsync(
-        TestHost host, bool addDoor = true)
+        TestHost host, bool addDoor = true, IServiceCollection? services = null)
     {
         if (addDoor) host.Machine.AddEndpoint(EndpointKind.DigitalInput, "Door", "门", true);
-        var container = host.LoadModule();
+        var container = host.LoadModule(services);
         var monitor = container.Resolve<MonitorRuleHostService>();
         monitor.SuppressLoopsForTest = true;
         await monitor.StartAsync(None);
@@ -85,6 +86,24 @@ public class MonitorHostTests
         Assert.Equal("guard", violation.ViolatedRuleId);
         Assert.Equal("门 [Door]=False", violation.CurrentValue);
         Assert.True(Active(host, MonitorAlarmIds.For("guard")));
+    }
+
+    [Fact]
+    public async Task Safety_rule_whose_reaction_cannot_run_clears_its_alarm_when_the_condition_goes()
+    {
+        using var host = new TestHost();
+        host.WriteRules(DoorRule("guard", SafetyDecision.Stop));
+        var (_, monitor) = await StartAsync(host, services: host.HostServices().RemoveAll<IEquipmentSystem>());
+        var door = host.Machine.GetEndpoint("Door");
+
+        door.Value = false;
+        await monitor.TickOnceAsync(None);
+        var raised = Active(host, MonitorAlarmIds.For("guard"));
+        door.Value = true;
+        await monitor.TickOnceAsync(None);
+
+        Assert.True(raised);
+        Assert.False(Active(host, MonitorAlarmIds.For("guard")));
     }
 
     [Fact]
