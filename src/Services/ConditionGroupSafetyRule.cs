@@ -130,9 +130,11 @@ namespace Plugin.Platform.Safety.Services
             }
 
             // Compatibility: a command carrying its operator-selected control
-            // code can still be guarded by a named command-precheck group.
+            // code can still be guarded by a named command-precheck group; a
+            // section name that names no group leaves the command unguarded.
             IEnumerable<string> evaluationIds = groupIds;
-            if (groupIds.Count == 0 && !string.IsNullOrWhiteSpace(context.SectionName))
+            if (groupIds.Count == 0 && !string.IsNullOrWhiteSpace(context.SectionName)
+                && _groups.ContainsKey(context.SectionName.Trim()))
             {
                 evaluationIds = new[] { context.SectionName! };
             }

@@ -125,7 +125,7 @@ public sealed class SafetyRuleHostService : IDisposable
                 await rule.StartAsync(ct).ConfigureAwait(false);
                 _logger.Info("SafetyRule reloaded: " + rule.RuleId);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.Warn("SafetyRule reload failed: " + rule.RuleId + ", " + ex.Message);
             }

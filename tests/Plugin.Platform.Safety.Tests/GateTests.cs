@@ -79,6 +79,21 @@ public class GateTests
     }
 
     [Fact]
+    public async Task Section_name_guards_a_command_without_groups_only_when_it_names_a_group()
+    {
+        using var host = new TestHost();
+        host.Machine.AddEndpoint("DI", "Door", "Door", false);
+        host.WriteRules(Gate.Group("door", Gate.Input("Door")));
+        var gate = await Gate.StartAsync(host);
+
+        var named = gate.Evaluate(new SafetyContext { CheckType = SafetyCheckType.CommandPreCheck, SectionName = "door" });
+        var other = gate.Evaluate(new SafetyContext { CheckType = SafetyCheckType.CommandPreCheck, SectionName = "Main" });
+
+        Assert.Equal(SafetyDecision.Pause, named.Decision);
+        Assert.True(other.IsAllowed);
+    }
+
+    [Fact]
     public async Task Refuses_when_an_operand_cannot_be_read_or_bound_even_if_any_other_condition_holds()
     {
         using var host = new TestHost();
