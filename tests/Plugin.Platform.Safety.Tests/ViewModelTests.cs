@@ -271,6 +271,18 @@ public class ViewModelTests
     }
 
     [Fact]
+    public void Rule_row_raises_its_validation_message_when_the_id_changes()
+    {
+        var row = new MonitorRuleRowViewModel(Rule("r"), NoTags);
+        var raised = new List<string?>();
+        row.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+
+        row.Id = " ";
+
+        Assert.Contains(nameof(MonitorRuleRowViewModel.ValidationMessage), raised);
+    }
+
+    [Fact]
     public void Rule_row_to_model_trims_and_falls_back_on_unparsable_text()
     {
         var row = new MonitorRuleRowViewModel(new MonitorRule
@@ -415,6 +427,25 @@ public class ViewModelTests
         Assert.Equal(60d, container.Resolve<MaintenanceHoursProvider>().GetHours("filter"));
         var entry = Assert.Single(host.Audit.Entries);
         Assert.Equal((AuditResult.Denied, detail), (entry.Result, entry.Detail));
+    }
+
+    [Fact]
+    public void Reset_that_cannot_be_stored_changes_no_row_and_audits_failed()
+    {
+        using var host = new TestHost();
+        var (container, screen) = ConsumableScreen(host);
+        AnswerReset(host, ButtonResult.OK, ButtonResult.OK);
+        // A folder where the state file should be makes every write of the runtime state fail.
+        var state = container.Resolve<MonitorRuntimeStateStore>().StateFilePath;
+        File.Delete(state);
+        Directory.CreateDirectory(state);
+
+        screen.ResetConsumableCommand.Execute(screen.Items[0]);
+        screen.ResetConsumableCommand.Execute(screen.Items[1]);
+
+        Assert.Equal((60d, 850d), (screen.Items[0].Current, screen.Items[1].Current));
+        Assert.Equal([AuditResult.Failed, AuditResult.Failed], host.Audit.Entries.Select(e => e.Result));
+        Assert.StartsWith("复位失败：", host.Audit.Entries.Last().Detail);
     }
 
     [Fact]

@@ -124,9 +124,13 @@ public sealed class ConsumableManagementViewModel : SecuredObservableObject, IDi
                 return;
             }
             _entry.Justification = _justification;
-            // Failures inside ResetConsumableAsync are caught there, so this audit entry still
-            // records Success even when the reset failed.
-            await ResetConsumableAsync(parameter).ConfigureAwait(true);
+            // Failures inside ResetConsumableAsync are caught there and reported as false, so
+            // the audit entry records the failed reset with its status text.
+            if (!await ResetConsumableAsync(parameter).ConfigureAwait(true))
+            {
+                _entry.Result = AuditResult.Failed;
+                _entry.Detail = StatusText;
+            }
         }
         catch (Exception _ex)
         {
@@ -207,12 +211,12 @@ public sealed class ConsumableManagementViewModel : SecuredObservableObject, IDi
 
     /// <summary>复位耗材（耗材更换）：把选中规则运行态耗材用量清零（Safety.Config 高危 visitor）。</summary>
     [PermissionCommand("Safety.Config", RequireJustification = true, ConfirmBeforeExecute = true, ConfirmMessage = "确认更换/复位该耗材项？此操作将把其累计工时清零并立即生效。")]
-    private Task ResetConsumableAsync(ConsumableItemViewModel? item)
+    private Task<bool> ResetConsumableAsync(ConsumableItemViewModel? item)
     {
         // A null parameter falls back to the selected row, and with nothing selected the reset
         // does nothing.
         item ??= SelectedItem;
-        if (item is null) return Task.CompletedTask;
+        if (item is null) return Task.FromResult(true);
         try
         {
             if (item.Kind == ConsumableKind.Count)
@@ -240,8 +244,9 @@ public sealed class ConsumableManagementViewModel : SecuredObservableObject, IDi
         {
             SetStatus("ConsumableManagement.StatusResetFailed", "复位失败：{0}", ex.Message);
             _logger.Warn($"[ConsumableManagement] 复位失败: {ex.Message}");
+            return Task.FromResult(false);
         }
-        return Task.CompletedTask;
+        return Task.FromResult(true);
     }
 
     private void SetStatus(string key, string fallback, params object[] args)

@@ -13,7 +13,7 @@ namespace Plugin.Platform.Safety.Wpf.ViewModels;
 /// <summary>监控规则配置表格的一行（可编辑）。</summary>
 public sealed partial class MonitorRuleRowViewModel : BRAVANIA.UI.Foundation.Mvvm.ObservableObject
 {
-    [ObservableProperty] private string _id;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ValidationMessage))] private string _id;
     [ObservableProperty] private string _name;
     [ObservableProperty] private string _scope;
     [ObservableProperty] private bool _isSelected;
