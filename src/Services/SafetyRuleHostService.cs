@@ -27,6 +27,7 @@ public sealed class SafetyRuleHostService : IDisposable
     private Task _reloadWorker = Task.CompletedTask;
     private CancellationTokenSource _reloadCts = new();
     private bool _reloadRequested;
+    private bool _started;
     private bool _disposed;
 
     public SafetyRuleHostService(
@@ -62,6 +63,7 @@ public sealed class SafetyRuleHostService : IDisposable
 
         // Rebind after every committed catalog save. Imports replace the same
         // BRAVANIA.json catalog file, so both events can identify the same write.
+        lock (_reloadGate) _started = true;
         _catalogSubscription = _eventBus?.GetEvent<PubSubEvent<MonitorRuleCatalogChangedEvent>>()
             .Subscribe(_ => RequestReload());
         _offlineImportSubscription = _eventBus?.GetEvent<PubSubEvent<OfflineMonitorRuleCatalogChangedEvent>>()
@@ -72,6 +74,9 @@ public sealed class SafetyRuleHostService : IDisposable
 
     public async Task StopAsync(CancellationToken ct)
     {
+        // Cleared under the reload gate, so a RequestReload that saw the host started has already
+        // set the worker that is awaited below, and none starts after it.
+        lock (_reloadGate) _started = false;
         _catalogSubscription?.Dispose();
         _catalogSubscription = null;
         _offlineImportSubscription?.Dispose();
@@ -159,7 +164,7 @@ public sealed class SafetyRuleHostService : IDisposable
     {
         lock (_reloadGate)
         {
-            if (_disposed) return;
+            if (!_started || _disposed) return;
             _reloadRequested = true;
             // Only one worker runs at a time; further requests just set the flag, which the
             // running worker picks up on its next pass.
