@@ -89,7 +89,7 @@ public sealed class MonitorRuntimeStateStore
         }
     }
 
-    /// <summary>原子累加计数项（产品方案 A：补记单次+1、补记N次+N，评估路径持久化）。返回累加后的值。</summary>
+    /// <summary>原子累加计数项（补记单次+1、补记N次+N，评估路径持久化）。返回累加后的值。</summary>
     public long IncrementAccumCount(string counterId, long amount)
     {
         // Zero or negative amounts never decrement; they only return the current count.

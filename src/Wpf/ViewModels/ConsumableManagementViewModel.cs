@@ -19,7 +19,7 @@ using Prism.Events;
 namespace Plugin.Platform.Safety.Wpf.ViewModels;
 
 /// <summary>
-/// 耗材更换管理 VM（DD-233 / Spec 12）：滤芯/粉碳/高效网格等「用耗项」按规则 id 汇聚在
+/// 耗材更换管理 VM：滤芯/粉碳/高效网格等「用耗项」按规则 id 汇聚在
 /// ListView（介质 | 规则名 | 类型 | 已用 | 阈值 | 状态{图标+款+进度条} | 操作 7 列）。
 /// 每行带独立「复位」→ 把对应规则运行态计数/累计工时清零（=更换耗材）。
 /// 数据来源（只读）：<see cref="MaintenanceTimerCatalog"/>（维护计时器目录）× <see cref="MaintenanceHoursProvider"/>（累计工时）
@@ -58,7 +58,7 @@ public sealed class ConsumableManagementViewModel : SecuredObservableObject, IDi
         LoadAll();
     }
 
-    // —— Commands-As-Exposed-Properties（DD-233 / Spec 12｜AUTHORIZATION-LEVELS-V1 §8.2 迁移，双层）——
+    // —— Commands-As-Exposed-Properties（双层）——
 
     private int _isCommandBusy_Reload;
     private PermissionCommand? _reloadCommand;
@@ -97,7 +97,7 @@ public sealed class ConsumableManagementViewModel : SecuredObservableObject, IDi
     private AsyncPermissionCommand<ConsumableItemViewModel>? _resetConsumableCommand;
 
     /// <summary>复位耗材（异步，参数 = ConsumableItemViewModel 行）命令。高危操作，[SecurityGate("Safety.Config", RequireJustification = true)]；
-    /// ConfirmBeforeExecute 确认文本保留作提示语，执行前确认/理由框体正式态由 §6.5 全局 IConfirmationHelper 兜底统一展示（DD-231）。</summary>
+    /// ConfirmBeforeExecute 确认文本保留作提示语，执行前确认/理由框体正式态由全局 IConfirmationHelper 兜底统一展示。</summary>
     public System.Windows.Input.ICommand ResetConsumableCommand =>
         _resetConsumableCommand ??= new AsyncPermissionCommand<ConsumableItemViewModel>(_securityService, "Safety.Config", ExecuteCommand_ResetConsumable);
 
@@ -171,7 +171,7 @@ public sealed class ConsumableManagementViewModel : SecuredObservableObject, IDi
     public bool HasItems => Items.Count > 0;
 
     // ===================================================================
-    // 命令处理（ReloadCommand / ResetConsumableCommand 经 §8.2.2 拆分，实际逻辑见下方方法）
+    // 命令处理（ReloadCommand / ResetConsumableCommand 拆分，实际逻辑见下方方法）
     // ===================================================================
 
     /// <summary>（再）加载全部耗材项：电机（<see cref="MaintenanceTimerCatalog"/>）+ 计数（<see cref="IHardwareUsageRecorder"/>）。[SecurityGate("Safety.View")]。</summary>
@@ -192,7 +192,7 @@ public sealed class ConsumableManagementViewModel : SecuredObservableObject, IDi
                 Math.Max(0d, t.AlarmHours), Math.Max(0d, t.WarnHours), _provider.GetHours(id), string.Empty));
         }
 
-        // 方案 A（Spec 06 §D0-8 B）：计数项并入耗材视图（产品：计数条目应可在耗材界面复位），复位走 IHardwareUsageRecorder.TryReset。
+        // 计数项并入耗材视图（产品：计数条目应可在耗材界面复位），复位走 IHardwareUsageRecorder.TryReset。
         foreach (var c in _usageRecorder.GetCounters())
         {
             // For example DueCount 1000 and WarnRatio 0.85 give a warning at 850; a ratio of

@@ -4,7 +4,7 @@ using Plugin.Platform.Safety.Wpf.ViewModels;
 namespace Plugin.Platform.Safety.Wpf.Views;
 
 /// <summary>
-/// 规则编辑模态窗体（Spec 12 / 设计文档12 §7）：OK 保留修改、Cancel 回退为打开前状态（回退由
+/// 规则编辑模态窗体：OK 保留修改、Cancel 回退为打开前状态（回退由
 /// MonitorRuleCfgView 基于打开前快照完成，本窗体仅负责关闭）。XAML 由 MSBuild（XamlG）生成 InitializeComponent。
 /// </summary>
 public partial class MonitorRuleEditDialog : ThemedWindow
