@@ -6,7 +6,7 @@ namespace Plugin.Platform.Safety.Wpf.Views;
 /// <summary>
 /// 耗材更换管理独立界面：滤芯/粉碳等「用耗项」按规则 id 汇聚，
 /// ListView 展示已用/阈值/进度 + 复位按钮；更换 = 运行态计 0，规则只读不落盘。
-/// XAML 由 MSBuild（XamlG）生成 InitializeComponent。
+/// XAML 由 MSBuild（MarkupCompilePass1）生成 InitializeComponent。
 /// </summary>
 public partial class ConsumableManagementView : ThemedUserControl
 {

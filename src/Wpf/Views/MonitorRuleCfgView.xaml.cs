@@ -10,7 +10,7 @@ namespace Plugin.Platform.Safety.Wpf.Views;
 /// <summary>
 /// 实时监控规则配置界面：
 /// 工具栏启用/保存、三栏 DataGrid 各条目启用复选、阈值编辑、集中式 TreeView 规则列表（规则归属集中到右侧，面板不显示规则条目）。
-/// XAML 由 MSBuild（XamlG）生成 InitializeComponent。
+/// XAML 由 MSBuild（MarkupCompilePass1）生成 InitializeComponent。
 /// </summary>
 public partial class MonitorRuleCfgView : ThemedUserControl
 {

@@ -5,7 +5,7 @@ namespace Plugin.Platform.Safety.Wpf.Views;
 
 /// <summary>
 /// 规则编辑模态窗体：OK 保留修改、Cancel 回退为打开前状态（回退由
-/// MonitorRuleCfgView 基于打开前快照完成，本窗体仅负责关闭）。XAML 由 MSBuild（XamlG）生成 InitializeComponent。
+/// MonitorRuleCfgView 基于打开前快照完成，本窗体仅负责关闭）。XAML 由 MSBuild（MarkupCompilePass1）生成 InitializeComponent。
 /// </summary>
 public partial class MonitorRuleEditDialog : ThemedWindow
 {
