@@ -7,7 +7,7 @@ using BRAVANIA.Core.Models;
 namespace Plugin.Platform.Safety.Monitoring;
 
 /// <summary>
-/// 单条规则的判定策略基类：编排器（<see cref="MonitorRuleHost"/>）只负责调度，
+/// 单条规则的判定策略基类：编排器（<see cref="MonitorRuleHostService"/>）只负责调度，
 /// 具体判定逻辑（触发条件、延迟、恢复条件、副作用）由子类实现。
 /// </summary>
 internal abstract class MonitorRuleEvaluatorBase

@@ -9,7 +9,7 @@ namespace Plugin.Platform.Safety.Monitoring;
 
 /// <summary>
 /// 整机监控规则的具体判定策略：各评估器负责各自规则的判定算法与副作用形态，
-/// 编排器（<see cref="MonitorRuleHost"/> 分部文件）只负责读取、分发与公共设施。
+/// 编排器（<see cref="MonitorRuleHostService"/>）只负责读取、分发与公共设施。
 /// </summary>
 internal sealed class EquipmentNotResetEvaluator : MonitorRuleEvaluatorBase
 {
