@@ -60,88 +60,88 @@ public sealed class ConsumableManagementViewModel : SecuredObservableObject, IDi
 
     // —— Commands-As-Exposed-Properties（双层）——
 
-    private int _isCommandBusy_Reload;
+    private int _reloadBusy;
     private PermissionCommand? _reloadCommand;
 
     /// <summary>重载（同步）命令。只读查询，[SecurityGate("Safety.View")]。</summary>
     public System.Windows.Input.ICommand ReloadCommand =>
-        _reloadCommand ??= new PermissionCommand(_securityService, "Safety.View", ExecuteCommand_Reload);
+        _reloadCommand ??= new PermissionCommand(_securityService, "Safety.View", ExecuteReload);
 
-    private void ExecuteCommand_Reload()
+    private void ExecuteReload()
     {
         // Re-entry while a reload is running returns silently, and no audit entry is written for
         // it.
-        if (Interlocked.CompareExchange(ref _isCommandBusy_Reload, 1, 0) != 0) return;
-        var _entry = new SecurityAuditEntry { Action = "Safety.View", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+        if (Interlocked.CompareExchange(ref _reloadBusy, 1, 0) != 0) return;
+        var entry = new SecurityAuditEntry { Action = "Safety.View", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
         try
         {
             Reload();
         }
-        catch (Exception _ex)
+        catch (Exception ex)
         {
-            _entry.Result = AuditResult.Failed;
-            _entry.Detail = _ex.Message;
+            entry.Result = AuditResult.Failed;
+            entry.Detail = ex.Message;
             // The exception is rethrown after being recorded; the finally block still clears the
             // busy flag and writes the audit entry.
             throw;
         }
         finally
         {
-            Interlocked.Exchange(ref _isCommandBusy_Reload, 0);
+            Interlocked.Exchange(ref _reloadBusy, 0);
             // A failing audit logger never masks the command's own outcome.
-            try { _audit?.Log(_entry); } catch { /* 审计不抛 */ }
+            try { _audit?.Log(entry); } catch { /* 审计不抛 */ }
         }
     }
 
-    private int _isCommandBusy_ResetConsumable;
+    private int _resetConsumableBusy;
     private AsyncPermissionCommand<ConsumableItemViewModel>? _resetConsumableCommand;
 
     /// <summary>复位耗材（异步，参数 = ConsumableItemViewModel 行）命令。高危操作，[SecurityGate("Safety.Config", RequireJustification = true)]；
     /// ConfirmBeforeExecute 确认文本保留作提示语，执行前确认/理由框体正式态由全局 IConfirmationHelper 兜底统一展示。</summary>
     public System.Windows.Input.ICommand ResetConsumableCommand =>
-        _resetConsumableCommand ??= new AsyncPermissionCommand<ConsumableItemViewModel>(_securityService, "Safety.Config", ExecuteCommand_ResetConsumable);
+        _resetConsumableCommand ??= new AsyncPermissionCommand<ConsumableItemViewModel>(_securityService, "Safety.Config", ExecuteResetConsumableAsync);
 
-    private async System.Threading.Tasks.Task ExecuteCommand_ResetConsumable(ConsumableItemViewModel? parameter, System.Threading.CancellationToken ct = default)
+    private async System.Threading.Tasks.Task ExecuteResetConsumableAsync(ConsumableItemViewModel? parameter, System.Threading.CancellationToken ct = default)
     {
-        if (Interlocked.CompareExchange(ref _isCommandBusy_ResetConsumable, 1, 0) != 0) return;
-        var _entry = new SecurityAuditEntry { Action = "Safety.Config", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+        if (Interlocked.CompareExchange(ref _resetConsumableBusy, 1, 0) != 0) return;
+        var entry = new SecurityAuditEntry { Action = "Safety.Config", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
         try
         {
             // Without a dialog service the reset counts as not confirmed and is always denied.
-            var _confirmed = _dialogService is not null && (await _dialogService.ShowConfirmAsync("确认更换/复位该耗材项？此操作将把其累计工时清零并立即生效。").ConfigureAwait(true)).Result == Prism.Dialogs.ButtonResult.OK;
-            if (!_confirmed)
+            var confirmed = _dialogService is not null && (await _dialogService.ShowConfirmAsync("确认更换/复位该耗材项？此操作将把其累计工时清零并立即生效。").ConfigureAwait(true)).Result == Prism.Dialogs.ButtonResult.OK;
+            if (!confirmed)
             {
-                _entry.Result = AuditResult.Denied;
-                _entry.Detail = "用户取消";
+                entry.Result = AuditResult.Denied;
+                entry.Detail = "用户取消";
                 return;
             }
             // The justification is asked for only after confirmation, and cancelling either step
             // is audited as Denied.
-            if (!RequestJustification("Safety.Config", "ResetConsumable", out var _justification))
+            if (!RequestJustification("Safety.Config", "ResetConsumable", out var justification))
             {
-                _entry.Result = AuditResult.Denied;
-                _entry.Detail = "用户取消理由输入";
+                entry.Result = AuditResult.Denied;
+                entry.Detail = "用户取消理由输入";
                 return;
             }
-            _entry.Justification = _justification;
+            entry.Justification = justification;
             // Failures inside ResetConsumableAsync are caught there and reported as false, so
             // the audit entry records the failed reset with its status text.
             if (!await ResetConsumableAsync(parameter).ConfigureAwait(true))
             {
-                _entry.Result = AuditResult.Failed;
-                _entry.Detail = StatusText;
+                entry.Result = AuditResult.Failed;
+                entry.Detail = StatusText;
             }
         }
-        catch (Exception _ex)
+        catch (Exception ex)
         {
-            _entry.Result = AuditResult.Failed;
-            _entry.Detail = _ex.Message;
+            entry.Result = AuditResult.Failed;
+            entry.Detail = ex.Message;
             throw;
         }
         finally
         {
-            Interlocked.Exchange(ref _isCommandBusy_ResetConsumable, 0);
-            try { _audit?.Log(_entry); } catch { /* 审计不抛 */ }
+            Interlocked.Exchange(ref _resetConsumableBusy, 0);
+            try { _audit?.Log(entry); } catch { /* 审计不抛 */ }
         }
     }
 
