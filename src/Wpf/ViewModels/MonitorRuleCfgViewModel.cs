@@ -292,11 +292,10 @@ public sealed partial class MonitorRuleCfgViewModel : CfgEditorViewModelBase,
                 if (!TryMapVarType(def.Type, out var varType)) continue;
 
                 var display = def.DisplayName;
-                var category = variableCategory;
 
                 tags.Add(new MonitorTagOption(
                     string.IsNullOrWhiteSpace(display) ? VariablePath.ExtractLeaf(snapshot.Path) : display.Trim(),
-                    category,
+                    variableCategory,
                     MonitorConditionKind.Variable,
                     string.Empty,
                     snapshot.Path,
