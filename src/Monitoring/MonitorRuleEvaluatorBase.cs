@@ -88,9 +88,9 @@ internal abstract class MonitorRuleEvaluatorBase
         Ctx.Alarms?.Raise(new AlarmRaiseRequest
         {
             AlarmId = AlarmId,
-            Category = "Monitor",
+            Category = MonitorHostContext.Category,
             Level = level,
-            Source = new AlarmSource("Plugin.Platform.Safety", "Monitor", Rule.Id),
+            Source = new AlarmSource(MonitorHostContext.HostPluginId, MonitorHostContext.Category, Rule.Id),
             Message = new AlarmMessage(code, message),
             Payload = payload,
             OccurredTime = now

@@ -296,9 +296,9 @@ internal sealed class BinaryRuleEvaluator : MonitorRuleEvaluatorBase
         Ctx.Alarms?.Raise(new AlarmRaiseRequest
         {
             AlarmId = MonitorAlarmIds.IoFaultFor(Rule.Id),
-            Category = "Monitor",
+            Category = MonitorHostContext.Category,
             Level = AlarmLevel.Serious,
-            Source = new AlarmSource("Plugin.Platform.Safety", "Monitor", Rule.Id),
+            Source = new AlarmSource(MonitorHostContext.HostPluginId, MonitorHostContext.Category, Rule.Id),
             Message = new AlarmMessage("MONITOR_IO_READ_FAILED", message),
             Payload = new Dictionary<string, object> { ["ruleId"] = Rule.Id },
             OccurredTime = now

@@ -533,7 +533,7 @@ public sealed class MonitorRuleHostService : IDisposable
                 AlarmId = alarmId,
                 Category = "Config",
                 Level = AlarmLevel.ActionRequired,
-                Source = new AlarmSource("Plugin.Platform.Safety", "MonitorRuleConfig", group.Key),
+                Source = new AlarmSource(MonitorHostContext.HostPluginId, "MonitorRuleConfig", group.Key),
                 Message = new AlarmMessage("MONITOR_RULE_INEFFECTIVE",
                     "监控规则 " + group.Key + " 未生效: " + string.Join("；", group.Select(i => i.Message))),
                 Payload = new Dictionary<string, object>
@@ -555,7 +555,7 @@ public sealed class MonitorRuleHostService : IDisposable
                 AlarmId = engineAlarmId,
                 Category = "Config",
                 Level = AlarmLevel.Critical,
-                Source = new AlarmSource("Plugin.Platform.Safety", "MonitorRuleConfig", "monitor-rules"),
+                Source = new AlarmSource(MonitorHostContext.HostPluginId, "MonitorRuleConfig", "monitor-rules"),
                 Message = new AlarmMessage("MONITOR_RULES_ALL_INEFFECTIVE", $"安全监控规则 {configuredCount} 条全部未生效，安全监控未启动，请立即检查配置")
             });
         }
