@@ -105,22 +105,22 @@ public class SafetyModule : IModule
         services.AddSingletonAlias<IBravaniaRuntimeParticipant, SafetyRuntimeParticipant>();
         // Built by hand because only the first four dependencies are required; the rest use
         // GetService and may be null.
-        services.AddSingleton(_ => new MonitorRuleCfgViewModel(
-            _.GetRequiredService<BRAVANIA.Machine.Configuration.IMachineDocument>(),
-            _.GetRequiredService<BRAVANIA.Core.Abstractions.ILogService>(),
-            _.GetRequiredService<Prism.Events.IEventAggregator>(),
-            _.GetRequiredService<BRAVANIA.Core.Abstractions.ISecurityService>(),
-            _.GetService<BRAVANIA.Core.Abstractions.ISecurityAuditService>(),
-            _.GetService<Prism.Dialogs.IDialogService>(),
-            _.GetService<BRAVANIA.Core.Abstractions.IFileDialogService>(),
-            _.GetService<BRAVANIA.Core.Abstractions.IUnsavedChangesTracker>(),
-            _.GetService<BRAVANIA.Motion.Abstractions.IHardwareHandleTable>(),
-            _.GetService<BRAVANIA.Equipment.Abstractions.IEndpointDirectory>(),
-            _.GetService<Prism.Events.IEventAggregator>(),
-            _.GetService<BRAVANIA.Variable.Abstractions.IVariableService>(),
-            contextPanelService: _.GetService<BRAVANIA.Plugin.SDK.ResourceContext.IResourceContextPanelService>(),
-            resourceSelectionService: _.GetService<BRAVANIA.Core.Resources.IResourceSelectionService>(),
-            motionRuntime: _.GetService<BRAVANIA.Motion.Abstractions.IMotionRuntimeService>()));
+        services.AddSingleton(sp => new MonitorRuleCfgViewModel(
+            sp.GetRequiredService<BRAVANIA.Machine.Configuration.IMachineDocument>(),
+            sp.GetRequiredService<BRAVANIA.Core.Abstractions.ILogService>(),
+            sp.GetRequiredService<Prism.Events.IEventAggregator>(),
+            sp.GetRequiredService<BRAVANIA.Core.Abstractions.ISecurityService>(),
+            sp.GetService<BRAVANIA.Core.Abstractions.ISecurityAuditService>(),
+            sp.GetService<Prism.Dialogs.IDialogService>(),
+            sp.GetService<BRAVANIA.Core.Abstractions.IFileDialogService>(),
+            sp.GetService<BRAVANIA.Core.Abstractions.IUnsavedChangesTracker>(),
+            sp.GetService<BRAVANIA.Motion.Abstractions.IHardwareHandleTable>(),
+            sp.GetService<BRAVANIA.Equipment.Abstractions.IEndpointDirectory>(),
+            sp.GetService<Prism.Events.IEventAggregator>(),
+            sp.GetService<BRAVANIA.Variable.Abstractions.IVariableService>(),
+            contextPanelService: sp.GetService<BRAVANIA.Plugin.SDK.ResourceContext.IResourceContextPanelService>(),
+            resourceSelectionService: sp.GetService<BRAVANIA.Core.Resources.IResourceSelectionService>(),
+            motionRuntime: sp.GetService<BRAVANIA.Motion.Abstractions.IMotionRuntimeService>()));
         // Navigation entry under the vendor workspace; its intent equals the TaskId and Order
         // places it among other tasks.
         services.AddSingleton(new WorkspaceTaskDefinition
@@ -147,15 +147,15 @@ public class SafetyModule : IModule
             ctx.GetRequiredService<MonitorRuleCfgViewModel>()));
         // The timer catalog, hours provider and usage recorder are required here, so resolving
         // this view model fails if any of them is missing.
-        services.AddSingleton(_ => new ConsumableManagementViewModel(
-            _.GetRequiredService<MaintenanceTimerCatalog>(),
-            _.GetRequiredService<MaintenanceHoursProvider>(),
-            _.GetRequiredService<BRAVANIA.Equipment.Maintenance.IHardwareUsageRecorder>(),
-            _.GetRequiredService<BRAVANIA.Core.Abstractions.ILogService>(),
-            _.GetRequiredService<Prism.Events.IEventAggregator>(),
-            _.GetRequiredService<BRAVANIA.Core.Abstractions.ISecurityService>(),
-            _.GetService<BRAVANIA.Core.Abstractions.ISecurityAuditService>(),
-            _.GetService<Prism.Dialogs.IDialogService>()));
+        services.AddSingleton(sp => new ConsumableManagementViewModel(
+            sp.GetRequiredService<MaintenanceTimerCatalog>(),
+            sp.GetRequiredService<MaintenanceHoursProvider>(),
+            sp.GetRequiredService<BRAVANIA.Equipment.Maintenance.IHardwareUsageRecorder>(),
+            sp.GetRequiredService<BRAVANIA.Core.Abstractions.ILogService>(),
+            sp.GetRequiredService<Prism.Events.IEventAggregator>(),
+            sp.GetRequiredService<BRAVANIA.Core.Abstractions.ISecurityService>(),
+            sp.GetService<BRAVANIA.Core.Abstractions.ISecurityAuditService>(),
+            sp.GetService<Prism.Dialogs.IDialogService>()));
         // This task points at the "Consumable.Management" view, which is the same id as the
         // settings page and its Prism navigation target.
         services.AddSingleton(new WorkspaceTaskDefinition
